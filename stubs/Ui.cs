@@ -347,7 +347,7 @@ namespace Mafi.Unity.UiToolkit.Component
         /// <summary>Pointer enter, down, move by (dx, dy), up and leave on the first shown component whose text or tooltip holds the text.</summary>
         public bool Drag(string text, float dx, float dy)
         {
-            UiComponent? c = find(text, clickable: false);
+            UiComponent? c = Find(text);
             if (c == null)
                 return false;
             var start = new Vector2(100, 100);
@@ -358,6 +358,9 @@ namespace Mafi.Unity.UiToolkit.Component
             c.RootElement.SendEvent(new PointerLeaveEvent { pointerId = 1, position = start + new Vector2(dx, dy) });
             return true;
         }
+
+        /// <summary>The first shown component whose text or tooltip holds the text.</summary>
+        public UiComponent? Find(string text) { return find(text, clickable: false); }
 
         private UiComponent? find(string text, bool clickable)
         {
