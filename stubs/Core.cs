@@ -173,7 +173,8 @@ namespace Mafi
                 return found;
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(NewInstanceOf<>))
                 return Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { this }, null)!;
-            Type? global = m_globalDependencies.FirstOrDefault(t => type.IsAssignableFrom(t));
+            Type? global = m_globalDependencies.FirstOrDefault(t => t == type
+                || (t.GetCustomAttribute<GlobalDependencyAttribute>()!.Mode == RegistrationMode.AsEverything && type.IsAssignableFrom(t)));
             if (global == null)
                 throw new InvalidOperationException("Nothing registered for " + type.Name);
             object instance = Instantiate(global);
@@ -284,7 +285,7 @@ namespace Mafi.Serialization
 {
     public sealed class JsonParser
     {
-        /// <summary>object[] for an array, string for a string, Dictionary for an object, double, bool or null.</summary>
+        /// <summary>object[] for an array, string for a string, null for anything else.</summary>
         public object? Parse(TextReader reader)
         {
             using (JsonDocument doc = JsonDocument.Parse(reader.ReadToEnd()))
@@ -297,10 +298,6 @@ namespace Mafi.Serialization
             {
                 case JsonValueKind.Array: return e.EnumerateArray().Select(convert).ToArray();
                 case JsonValueKind.String: return e.GetString();
-                case JsonValueKind.Object: return e.EnumerateObject().ToDictionary(p => p.Name, p => convert(p.Value));
-                case JsonValueKind.Number: return e.GetDouble();
-                case JsonValueKind.True: return true;
-                case JsonValueKind.False: return false;
                 default: return null;
             }
         }

@@ -23,9 +23,9 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
     }
 
-    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAnchor { MiddleRight }
 
-    public enum KeyCode { None, F9 }
+    public enum KeyCode { F9 }
 
     /// <summary>Values kept by key for the run.</summary>
     public static class PlayerPrefs
@@ -122,7 +122,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+    public enum MouseButton { LeftMouse }
 
     public struct ManipulatorActivationFilter
     {
