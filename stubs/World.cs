@@ -101,7 +101,7 @@ namespace Mafi.Core.Products
     public sealed class ProductBuffer : IProductBuffer
     {
         public ProductProto Product { get; }
-        public Quantity Quantity { get; set; }
+        public Quantity Quantity { get; }
         public Quantity Capacity { get; }
         public ProductBuffer(ProductProto product, int capacity, int quantity = 0)
         {
