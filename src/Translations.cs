@@ -181,6 +181,9 @@ namespace ZoneAnalyzer
                 // No language file name means there is nothing to look up; s_active keeps whatever
                 // it already held.
                 if (string.IsNullOrEmpty(fileName)) { return; }
+                // A later load starts from English, so a language with no file, or a file that is
+                // not a list, does not keep the texts of an earlier one.
+                s_active = ENGLISH;
 
                 // Nested Combine because .NET Framework 4.8 has the three-argument overload, but
                 // this reads the same on any target; the folder sits in the mod root, beside
@@ -205,8 +208,8 @@ namespace ZoneAnalyzer
                     var entries = new JsonParser().Parse(reader) as object[];
                     if (entries == null)
                     {
-                        // Returning here leaves s_active unchanged, so a file that is not a list
-                        // is ignored as a whole.
+                        // Returning here leaves s_active on English, so a file that is not a
+                        // list is ignored as a whole.
                         Log.Warning("[ZoneAnalyzer] '" + fileName + "' n'est pas une liste JSON, ignore.");
                         return;
                     }

@@ -174,6 +174,11 @@ namespace ZoneAnalyzer {
 
         public override void Deactivate() {
             base.Deactivate();
+            // Closed before a box was chosen (F9 again, a cancel or another tool): the hint goes,
+            // while a report just shown, or a pinned one, stays.
+            if (!m_disarmRequested) {
+                m_window.HideWindow();
+            }
             // Both flags are reset so a later activation does not start already disarmed or
             // wrongly treated as coming from the window.
             m_disarmRequested = false;
@@ -182,10 +187,11 @@ namespace ZoneAnalyzer {
 
         public override bool InputUpdate() {
             if (m_disarmRequested) {
-                m_disarmRequested = false;
                 // The return value of true marks this frame's input as handled, so the base tool
-                // does not process it while it is being deactivated.
+                // does not process it while it is being deactivated. The flag is cleared after it,
+                // so Deactivate still sees that the tool closed itself.
                 m_inputMgr.DeactivateController(this);
+                m_disarmRequested = false;
                 return true;
             }
             return base.InputUpdate();

@@ -263,6 +263,10 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 
 	/// <summary>Updates an already-open panel with a new report (without rebuilding the panel).</summary>
 	public void UpdateReport(ZoneReport report) {
+		// After clear() the panel shows the hint: a refresh of the earlier selection stays out.
+		if (m_lastReport == null) {
+			return;
+		}
 		try {
 			m_lastReport = report;
 			fill(report);
@@ -701,11 +705,12 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 	private double coverageFraction(ProductLine line) {
 		double consVal, prodVal;
 		// Waste lines always use capacities, even in right-now mode: for them production is the
-		// demand to cover and disposal is the supply, so the roles are swapped below.
+		// demand to cover and what they can take in is the supply, so the roles are swapped below.
 		if (line.IsWaste || !m_showRightNow) {
-			// Capacities; waste lines compare their disposal capacity against production.
+			// Capacities; waste lines compare what they can take in (disposal and alternative
+			// intake, as Net does) against production.
 			consVal = line.IsWaste ? line.ProdCapacity : line.ConsCapacity;
-			prodVal = line.IsWaste ? line.DisposalCapacity : line.ProdCapacity;
+			prodVal = line.IsWaste ? line.AbsorbCapacity : line.ProdCapacity;
 		} else {
 			// Today's buildings: actual consumption vs actual production, zero when none are built.
 			consVal = (line.ConsumerCount > 0 && line.ConsCapacityBuilt > 0.0) ? line.ConsActual : 0.0;

@@ -362,11 +362,13 @@ namespace Mafi.Unity.UiToolkit.Component
         /// <summary>The first shown component whose text or tooltip holds the text.</summary>
         public UiComponent? Find(string text) { return find(text, clickable: false); }
 
+        /// <summary>A text or tooltip equal to the text wins over one that only holds it, so "Iron" is not "Iron ore".</summary>
         private UiComponent? find(string text, bool clickable)
         {
-            return m_components.SelectMany(c => c.SelfAndDescendants()).FirstOrDefault(c => c.IsShown
-                && ((c.m_text ?? "").Contains(text) || (c.m_tooltip?.Value ?? "").Contains(text))
-                && (!clickable || ancestorsAndSelf(c).Any(a => a.m_onClick != null)));
+            var shown = m_components.SelectMany(c => c.SelfAndDescendants())
+                .Where(c => c.IsShown && (!clickable || ancestorsAndSelf(c).Any(a => a.m_onClick != null))).ToList();
+            return shown.FirstOrDefault(c => c.m_text == text || c.m_tooltip?.Value == text)
+                ?? shown.FirstOrDefault(c => (c.m_text ?? "").Contains(text) || (c.m_tooltip?.Value ?? "").Contains(text));
         }
 
         private static IEnumerable<UiComponent> ancestorsAndSelf(UiComponent c)

@@ -47,7 +47,11 @@ namespace ZoneAnalyzer.Tests
             host.F9();
             Assert.True(host.ToolActive);
             Assert.Contains("Drag a box over your factory", host.Screen);
+            host.F9();
+            Assert.False(host.ToolActive);
+            Assert.Equal("", host.Screen);
 
+            host.F9();
             host.Select(0, 0, 5, 5);
             Assert.Contains("Iron ore", host.Screen);
             Assert.False(host.ToolActive);
@@ -126,6 +130,7 @@ namespace ZoneAnalyzer.Tests
                 Assert.Equal("Zone Analyzer", toolName("broken.json"));
                 Assert.Equal("Zone Analyzer", toolName("object.json"));
                 Assert.Equal("Analyseur", toolName("fr.json"));
+                Assert.Equal("Zone Analyzer", toolName("de.json"));
                 TestHost translated = new TestHost().Load(root, "fr.json");
                 translated.F9();
                 Assert.Contains("Drag a box over your factory", translated.Screen);

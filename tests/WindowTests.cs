@@ -92,6 +92,8 @@ namespace ZoneAnalyzer.Tests
 
             host.Click("Iron ore");
             Assert.DoesNotContain("full speed:", host.Screen);
+            host.Click("Iron");
+            Assert.Contains("full speed:   makes 10", host.Screen);
         }
 
         [Fact]
@@ -158,6 +160,9 @@ namespace ZoneAnalyzer.Tests
             host.Click("Select an area");
             Assert.True(host.ToolActive);
             Assert.Contains("  Iron ore  ", host.Screen);
+            host.F9();
+            Assert.False(host.ToolActive);
+            Assert.Contains("  Iron ore  ", host.Screen);
 
             host.Click("Close");
             Assert.Equal("", host.Screen);
@@ -170,6 +175,8 @@ namespace ZoneAnalyzer.Tests
             analysed().Click("Select an area");
             Assert.True(host.ToolActive);
             Assert.Contains("Drag a box over your factory", host.Screen);
+            host.Click("Include pollution");
+            Assert.DoesNotContain("  Iron ore  ", host.Screen);
 
             host.Click("Select an area");
             Assert.True(host.ToolActive);
@@ -231,12 +238,14 @@ namespace ZoneAnalyzer.Tests
             show(new ProductLine { Product = Product("Red"), ProducerCount = 1, ConsumerCount = 1, ProdCapacity = 4.9, ConsCapacity = 10 },
                 new ProductLine { Product = Product("Orange"), ProducerCount = 1, ConsumerCount = 1, ProdCapacity = 5, ConsCapacity = 10 },
                 new ProductLine { Product = Product("Green"), ProducerCount = 1, ConsumerCount = 1, ProdCapacity = 9.995, ConsCapacity = 10 },
-                new ProductLine { Product = Product("Waste"), ProducerCount = 1, DisposalCount = 1, ProdCapacity = 10, DisposalCapacity = 2 });
+                new ProductLine { Product = Product("Waste"), ProducerCount = 1, DisposalCount = 1, ProdCapacity = 10, DisposalCapacity = 2 },
+                new ProductLine { Product = Product("Taken"), ProducerCount = 1, AltIntakeCount = 1, ProdCapacity = 10, AltIntakeCapacity = 20 });
 
             Assert.Contains("bar #C9503C 49%", row("Red"));
             Assert.Contains("bar #D4913B 50%", row("Orange"));
             Assert.Contains("bar #6FA653 100%", row("Green"));
             Assert.Contains("bar #C9503C 20%", row("Waste"));
+            Assert.Contains("bar #6FA653 100%", row("Taken"));
         }
 
         [Fact]
