@@ -46,8 +46,7 @@ namespace ZoneAnalyzer
             double working = 0, blockedStarved = 0, blockedBackedUp = 0;
             if (built)
             {
-                double bs, bb;
-                getTimeFractions(machine, out working, out bs, out bb);
+                getTimeFractions(machine, out working, out _, out _);
                 getBlockedFractionsThisMonth(machine.OngoingMonthlyData, out blockedStarved, out blockedBackedUp);
             }
             // As for the research lab, an idle machine is flagged only on a truly empty or full buffer.

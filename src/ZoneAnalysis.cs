@@ -344,12 +344,9 @@ namespace ZoneAnalyzer
                 // it has data.
                 getTimeFractions(plant.ProductivityCounterHistory, plant.OngoingMonthlyData,
                     out working, out blockedStarved, out blockedBackedUp);
-                double bs, bb;
                 // The blocked shares are replaced by the current month's values, so alerts reflect
                 // the current state while throughput uses the longer window.
-                getBlockedFractionsThisMonth(plant.OngoingMonthlyData, out bs, out bb);
-                blockedStarved = bs;
-                blockedBackedUp = bb;
+                getBlockedFractionsThisMonth(plant.OngoingMonthlyData, out blockedStarved, out blockedBackedUp);
             }
 
             // Intrants : priorite au recycle basique, avec repli si buffer vide.
@@ -471,9 +468,8 @@ namespace ZoneAnalyzer
             double backedUp = 0;
             if (built)
             {
-                double sn;
                 // Only the backed-up share is used. The starved share is discarded.
-                getBlockedFractionsThisMonth(plant.OngoingMonthlyData, out sn, out backedUp);
+                getBlockedFractionsThisMonth(plant.OngoingMonthlyData, out _, out backedUp);
             }
 
             // Quantites triees le mois dernier, ramenees a la minute.
@@ -584,13 +580,12 @@ namespace ZoneAnalyzer
             double working = 0, blockedStarved = 0;
             if (built)
             {
-                double bs, bb;
                 // This keeps the working share from the yearly window.
                 getTimeFractions(lab.ProductivityCounterHistory, lab.OngoingMonthlyData,
-                    out working, out bs, out bb);
+                    out working, out _, out _);
                 // The starved share comes from the current month only. The backed-up share is not
                 // used for labs.
-                getBlockedFractionsThisMonth(lab.OngoingMonthlyData, out blockedStarved, out bb);
+                getBlockedFractionsThisMonth(lab.OngoingMonthlyData, out blockedStarved, out _);
             }
 
             // Intrant consomme.
@@ -785,7 +780,7 @@ namespace ZoneAnalyzer
             }
 
             double monthMinutes = (double)Duration.OneMonth.Ticks / Duration.OneMinute.Ticks;
-            double yearMinutes = 7200d / Duration.OneMinute.Ticks;
+            double yearMinutes = (double)Duration.OneYear.Ticks / Duration.OneMinute.Ticks;
 
             // Eau importee : besoin moyen mensuel.
             IProductBufferReadOnly water = farm.ImportedWaterBuffer;
@@ -838,12 +833,12 @@ namespace ZoneAnalyzer
 
             // Eau collectee : debit journalier pleine pluie x jours pluvieux par an,
             // reparti sur le nombre de mois de l'annee.
-            double daysPerYear = (double)Duration.OneYear.Ticks / Duration.OneMonth.Ticks;
-            if (daysPerYear <= 0)
+            double monthsPerYear = (double)Duration.OneYear.Ticks / Duration.OneMonth.Ticks;
+            if (monthsPerYear <= 0)
                 return;
             // With zero rainy days, which is also the result when there is no weather manager, the
             // result is 0 and no line is added.
-            double capMin = rawPerDayFullRain * effectiveRainyDaysPerYear / daysPerYear;
+            double capMin = rawPerDayFullRain * effectiveRainyDaysPerYear / monthsPerYear;
             if (capMin <= 0)
                 return;
 
@@ -941,9 +936,8 @@ namespace ZoneAnalyzer
         private static void getBlockedFractionsThisMonth(ProductivityCounterHistory.Data ongoingMonth,
             out double starvedNow, out double backedUpNow)
         {
-            double ignored0;
             tryFractions(ongoingMonth.CategoryA, ongoingMonth.CategoryB, ongoingMonth.CategoryC,
-                ongoingMonth.CategoryD, out ignored0, out starvedNow, out backedUpNow);
+                ongoingMonth.CategoryD, out _, out starvedNow, out backedUpNow);
         }
 
         private static bool tryFractions(int a, int b, int c, int d, out double working,
@@ -951,7 +945,7 @@ namespace ZoneAnalyzer
         {
             // The sum is done in long so that four large int counters cannot overflow. Category D
             // enlarges the total without having a share of its own.
-            long total = (long)a + (long)b + c + d;
+            long total = (long)a + b + c + d;
             if (total <= 0)
             {
                 working = 0;
