@@ -91,9 +91,9 @@ namespace ZoneAnalyzer {
             m_weatherManager = weatherManager;
             m_protosDb = protosDb;
             m_maintenanceManager = maintenanceManager;
-            m_window.SelectAreaRequested += new System.Action(this.onSelectAreaRequested);
-            m_window.PollutionToggled += new System.Action(this.onPollutionToggled);
-            m_window.BuildingFilterChanged += new System.Action(this.onBuildingFilterChanged);
+            m_window.SelectAreaRequested += onSelectAreaRequested;
+            m_window.PollutionToggled += onPollutionToggled;
+            m_window.BuildingFilterChanged += onBuildingFilterChanged;
             InitHighlightColors(COLOR_HIGHLIGHT, COLOR_HIGHLIGHT_CONFIRM, COLOR_HIGHLIGHT_ERROR);
             
             // F9 is bound globally with JustPressed, so holding the key fires once.
