@@ -911,7 +911,7 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 
 		public Section(bool startCollapsed = false) {
 			this.AlignItemsStretch();
-			m_chevron = new Icon(ICON_ARROW_DOWN).Size(ZoneAnalyzerWindow.RESIZE_EDGE_WIDTH.px());
+			m_chevron = new Icon(ICON_ARROW_DOWN).Size(12.px());
 			m_title = new Label().FontBold().FlexGrow(1).MinWidth(0.px());
 			var header = new Row(2.pt()) { m_chevron, m_title }.AlignItemsCenter()
 				.Background(SECTION_HEADER_BG).Padding(1.pt(), 2.pt()).OnClick(toggle);
@@ -945,7 +945,7 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 
 		public BuildingsSection() {
 			this.AlignItemsStretch();
-			m_chevron = new Icon(ICON_ARROW_DOWN).Size(ZoneAnalyzerWindow.RESIZE_EDGE_WIDTH.px());
+			m_chevron = new Icon(ICON_ARROW_DOWN).Size(12.px());
 			m_title = new Label().FontBold().FlexGrow(1).MinWidth(0.px());
 			var header = new Row(2.pt()) { m_chevron, m_title }.AlignItemsCenter()
 				.Background(SECTION_HEADER_BG).Padding(1.pt(), 2.pt()).OnClick(toggle);
@@ -1122,7 +1122,7 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 	private UiComponent createResizeEdge() {
 		// Anchored to the top, right and bottom, so the strip covers the whole right edge.
 		var edge = new UiComponent().AbsolutePosition(0.px(), 0.px(), 0.px(), null).Width(RESIZE_EDGE_WIDTH.px())
-			.Background(ColorRgba.White.SetA(RESIZE_EDGE_WIDTH))
+			.Background(ColorRgba.White.SetA(12))
 			.Tooltip(Translations.ResizeTooltip);
 		addResizeCursorHover(edge);
 		edge.RootElement.AddManipulator(new WidthResizer(this));
@@ -1148,8 +1148,8 @@ public sealed class ZoneAnalyzerWindow : FrostedPanelWithHeader {
 	/// <summary>Bottom-edge strip dragged downward to resize the scrollable list height.</summary>
 	private UiComponent createResizeEdgeBottom() {
 		var edge = new UiComponent()
-			.AbsolutePosition(null, (RESIZE_EDGE_WIDTH).px(), 0.px(), 0.px()).Height(RESIZE_EDGE_HEIGHT.px())
-			.Background(ColorRgba.White.SetA(RESIZE_EDGE_WIDTH))
+			.AbsolutePosition(null, RESIZE_EDGE_WIDTH.px(), 0.px(), 0.px()).Height(RESIZE_EDGE_HEIGHT.px())
+			.Background(ColorRgba.White.SetA(12))
 			.Tooltip(Translations.ResizeHeightTooltip);
 		addResizeCursorHover(edge);
 		edge.RootElement.AddManipulator(new HeightResizer(this));
