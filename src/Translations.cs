@@ -185,10 +185,8 @@ namespace ZoneAnalyzer
                 // not a list, does not keep the texts of an earlier one.
                 s_active = ENGLISH;
 
-                // Nested Combine because .NET Framework 4.8 has the three-argument overload, but
-                // this reads the same on any target; the folder sits in the mod root, beside
-                // resources/.
-                string path = Path.Combine(Path.Combine(modRootPath, "translations"), fileName);
+                // The folder sits in the mod root, beside resources/.
+                string path = Path.Combine(modRootPath, "translations", fileName);
                 // A language without a translation file is a normal case, not an error, so it is
                 // only logged as information.
                 if (!File.Exists(path))
@@ -307,14 +305,14 @@ namespace ZoneAnalyzer
         /// Returns a plain string rather than LocStrFormatted, for callers that join it into a
         /// larger text themselves.
         /// </summary>
-        public static string PowerUsed(string mw)
+        public static string PowerUsed(string power)
         {
-            return string.Format(get(POWER_USED), mw);
+            return string.Format(get(POWER_USED), power);
         }
 
-        public static string PowerMade(string mw)
+        public static string PowerMade(string power)
         {
-            return string.Format(get(POWER_MADE), mw);
+            return string.Format(get(POWER_MADE), power);
         }
 
         public static string ResearchMade(string rate)
